@@ -234,7 +234,7 @@ namespace GenLib.Periphery.Scale {
                 Logger.Debug(LogSource, string.Format("Weight updated at {0:s}: {1}", LatestWeight.Time, LatestWeight.Weight));
             }
 
-            if (IsUnderbody && m_shouldRecapturePreviousWeight && !args.IsMotion) {  // First stable weight after recording is started.
+            if (IsUnderbodyScale && m_shouldRecapturePreviousWeight && !args.IsMotion) {  // First stable weight after recording is started.
                 PreviousWeight = args.Weight;
                 m_shouldRecapturePreviousWeight = false;
                 logMessage = string.Format("(MAJOR-EVENT) PreviousReading is reset to first stable weight: {0}", args.Weight);
@@ -243,6 +243,7 @@ namespace GenLib.Periphery.Scale {
                 RaiseInternalLog(logMessage);
             }
 
+            AppendHistory(args.Weight);
             WeightUpdatedHiRes.InvokeOnMainThread(this, args);
             m_weightUpdatedSub.OnNext(args);
         }
@@ -438,7 +439,7 @@ namespace GenLib.Periphery.Scale {
         public static char[] LineDelimiter = new Char[] { (char)0x02, (char)0x03, (char)0x0d, (char)0x0a };
 
         public List<TimedWeightData> HistoryData {
-            get { return new List<TimedWeightData>(); }
+            get { return new List<TimedWeightData>(m_historyData); }
         }
 
         private void AppendHistory(WeightData weight) {
