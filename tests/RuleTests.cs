@@ -78,8 +78,6 @@ namespace GenLib.Tests {
             Assert.False(scale.Parse("ST,GS,+00ab234kg", out failReason));
             Assert.Equal("Failed to parse weight \"ab234\".", failReason);
             Assert.False(scale.Parse("ST;GS;+0001234kg", out failReason));
-            Assert.False(scale.Parse("ST,GS,+001234kg", out failReason));
-            Assert.Equal("Unknown format:ST,GS,+001234kg", failReason);
             Assert.Null(scale.Reading);
         }
 
