@@ -218,9 +218,10 @@ namespace GenLib.Periphery.Scale {
 
         public event EventHandler<WeightUpdatedEventArgs> WeightSubtracted;
         private bool m_shouldRecapturePreviousWeight;
+        private bool m_latestIsMotion;
 
         protected virtual void OnWeightUpdated(WeightUpdatedEventArgs args) {
-            if (LatestWeight.Weight.AmountInKg == args.Weight.AmountInKg) {
+            if (LatestWeight.Weight.AmountInKg == args.Weight.AmountInKg && LatestWeight.Weight.WeightType == args.Weight.WeightType && m_latestIsMotion == args.IsMotion) {
                 return;
             }
 
@@ -229,6 +230,7 @@ namespace GenLib.Periphery.Scale {
             RaiseInternalLog(logMessage);
 
             LatestWeight = new TimedWeightData(args.Weight);
+            m_latestIsMotion = args.IsMotion;
 
             if (VerboseLog) {
                 Logger.Debug(LogSource, string.Format("Weight updated at {0:s}: {1}", LatestWeight.Time, LatestWeight.Weight));
@@ -337,7 +339,6 @@ namespace GenLib.Periphery.Scale {
 
         public virtual void Disconnect() {
             m_dataProvider.Disconnect();
-            m_dataProvider.RemoveAllEventHandlersdSubscribedBySubscriber(this);
         }
 
         protected virtual void OnPortOpened() { }

@@ -50,11 +50,20 @@ namespace GenLib.Tests {
                 var statuses = RecordStatus(scale);
                 var log = new ConcurrentQueue<string>();
                 scale.InternalLog += (s, e) => log.Enqueue(e.Message);
+                var window = new WindowThread();
+                scale.PayloadParseCompleted += window.Show;
 
                 scale.Connect();
                 scale.Disconnect();
+                scale.Connect();
+                line.Send("HELLO");
+                window.Post(() => {
+                    Until(() => window.Waiting > 0);
+                    scale.Disconnect();
+                });
 
-                Assert.Equal(Reconnected.Take(3).ToArray(), statuses.ToArray());
+                Assert.True(Until(() => statuses.Count == 6, 10));
+                Assert.Equal(Reconnected.Concat(Reconnected.Skip(1).Take(2)), statuses);
                 Assert.Contains("Status changed to: Disconnected", log);
             }
 
@@ -138,6 +147,10 @@ namespace GenLib.Tests {
                 Assert.Equal(WeightType.Net, scale.LatestWeight.Weight.WeightType);
                 Assert.Equal(1, overloads);
                 Assert.Equal("Unknown format:HELLO", failures.Single());
+
+                line.Send("ST,GS,-00012.5LB");
+                Assert.True(Until(() => weights.Count == 3));
+                Assert.Equal("-12.5 lb", scale.LatestGrossWeight.Weight.ToString());
             }
         }
 

@@ -27,6 +27,23 @@ namespace GenLib.Tests {
             }
         }
 
+        class MovingScale : ScaleElphinstone {
+            public MovingScale() : base(new DataProvider("unused", 9600)) { }
+
+            public void Reading(float kg, bool motion) {
+                OnWeightUpdated(new WeightUpdatedEventArgs(kg) { IsMotion = motion });
+            }
+        }
+
+        [Fact]
+        public void Underbody_scale_recaptures_a_reading_that_comes_to_rest() {
+            var scale = new MovingScale();
+            scale.ResetPreviousWeight();
+            scale.Reading(1000, true);
+            scale.Reading(1000, false);
+            Assert.Equal(1000f, scale.PreviousWeight.AmountInKg);
+        }
+
         [Fact]
         public void WeightData_converts_between_units() {
             Assert.Equal(2000f, new WeightData(1, UnitOfMessure.Ton).ConvertTo(UnitOfMessure.Lb).Amount, 2);

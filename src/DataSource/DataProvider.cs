@@ -42,9 +42,8 @@ namespace GenLib.Periphery.DataSource {
         private readonly object m_lock = new object();
         private readonly List<byte> m_received = new List<byte>();
         private PeripheryDeviceStatus m_status = PeripheryDeviceStatus.Disconnected;
-        private Thread m_readThread;
+        private volatile Thread m_readThread;
         private Timer m_reconnectTimer;
-        private volatile bool m_reading;
 
         public DataProvider(string portName, int baudRate) {
             m_port = new SerialPort(portName, baudRate) { ReadTimeout = 100 };
@@ -84,7 +83,6 @@ namespace GenLib.Periphery.DataSource {
                 }
 
                 m_received.Clear();
-                m_reading = true;
                 m_readThread = new Thread(ReadPort) { IsBackground = true, Name = LogSource };
                 m_readThread.Start();
                 SetStatus(PeripheryDeviceStatus.Connected);
@@ -102,12 +100,7 @@ namespace GenLib.Periphery.DataSource {
                 }
 
                 SetStatus(PeripheryDeviceStatus.Disconnecting);
-                m_reading = false;
-
-                if (m_readThread != Thread.CurrentThread) {
-                    m_readThread.Join();
-                }
-
+                m_readThread = null;
                 m_port.Close();
                 SetStatus(PeripheryDeviceStatus.Disconnected);
             }
@@ -142,7 +135,7 @@ namespace GenLib.Periphery.DataSource {
         private void ReadPort() {
             var buffer = new byte[4096];
 
-            while (m_reading) {
+            while (m_readThread == Thread.CurrentThread) {
                 try {
                     int count = m_port.Read(buffer, 0, buffer.Length);
 
@@ -154,7 +147,7 @@ namespace GenLib.Periphery.DataSource {
                 catch (TimeoutException) {
                 }
                 catch (Exception ex) {
-                    if (m_reading) {
+                    if (m_readThread == Thread.CurrentThread) {
                         Logger.Info(LogSource, string.Format("Failed to read the port: {0}", ex.Message));
                         ErrorOccurred.InvokeOnMainThread(this, new ErrorEventArgs(ex));
                     }
