@@ -210,7 +210,7 @@ namespace GenLib.Periphery.Scale {
 
         public event EventHandler<WeightUpdatedEventArgs> WeightAdded;
 
-        protected virtual void OnWeightSubtraced(WeightUpdatedEventArgs args) {
+        protected virtual void OnWeightSubtracted(WeightUpdatedEventArgs args) {
             Logger.Info(LogSource, string.Format("(MAJOR-EVENT) Weight subtracted: {0}", args.Weight));
             CrashReporter.TrackEvent("Weight subtracted");
             WeightSubtracted.InvokeOnMainThread(this, args);
@@ -313,7 +313,7 @@ namespace GenLib.Periphery.Scale {
         }
 
         protected virtual void Dispose(bool explicitly) {
-            m_dataProvider.RemoveAllEventHandlersdSubscribedBySubscriber(this);
+            m_dataProvider.RemoveAllEventHandlersSubscribedBySubscriber(this);
             Disconnect();
             EventHelper.RemoveAllEventHandlers(this);
         }

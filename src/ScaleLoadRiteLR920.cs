@@ -32,17 +32,17 @@ namespace GenLib.Periphery.Scale {
             }
 
             WeightData weight;
-            int sequeceNumber;
+            int sequenceNumber;
 
-            if (ParseWeight(payload.Substring(2), out sequeceNumber, out weight)) {
-                Log.Add(string.Format("Operation:{0}, Sequence:{1}, Weight:{2}", operation, sequeceNumber, weight), LogSource);
-                LoadRiteWeightEventArgs args = new LoadRiteWeightEventArgs(operation, sequeceNumber, weight);
+            if (ParseWeight(payload.Substring(2), out sequenceNumber, out weight)) {
+                Log.Add(string.Format("Operation:{0}, Sequence:{1}, Weight:{2}", operation, sequenceNumber, weight), LogSource);
+                LoadRiteWeightEventArgs args = new LoadRiteWeightEventArgs(operation, sequenceNumber, weight);
 
                 if (args.Operation == OperationAdd) {
                     base.OnWeightAdded(args);
                 }
                 else if (args.Operation == OperationSub) {
-                    base.OnWeightSubtraced(args);
+                    base.OnWeightSubtracted(args);
                 }
 
                 base.OnWeightUpdated(args);

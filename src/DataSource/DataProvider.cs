@@ -121,7 +121,7 @@ namespace GenLib.Periphery.DataSource {
             m_port.Write(data, 0, data.Length);
         }
 
-        public void RemoveAllEventHandlersdSubscribedBySubscriber(object subscriber) {
+        public void RemoveAllEventHandlersSubscribedBySubscriber(object subscriber) {
             EventHelper.RemoveAllEventHandlers(this, subscriber);
         }
 
