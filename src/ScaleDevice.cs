@@ -484,8 +484,8 @@ namespace GenLib.Periphery.Scale {
             set { m_dataProvider.StripLineSeparator = value; }
         }
 
-        protected void ReconnectAfterInterval(int p) {
-            DataProvider.ReconnectAfterInterval(p);
+        protected void ReconnectAfterInterval(int milliseconds) {
+            DataProvider.ReconnectAfterInterval(milliseconds);
         }
 
         public object Tag { get; set; }
