@@ -69,7 +69,7 @@ namespace GenLib.Periphery.Scale {
             m_dataProvider.ErrorOccurred += new EventHandler<ErrorEventArgs>(m_dataProvider_ErrorOccurred);
 
             m_weightUpdatedSub.Sample(TimeSpan.FromSeconds(1)).Subscribe(e => {
-                Logger.Info(LogSource, $"(MAJOR-EVENT) {nameof(WeightUpdated)}: {e.Weight.ToString()}");
+                Logger.Info(LogSource, $"(MAJOR-EVENT) {nameof(WeightUpdated)}: {e.Weight}");
                 WeightUpdated.InvokeOnMainThread(this, e);
             });
 
@@ -79,7 +79,7 @@ namespace GenLib.Periphery.Scale {
 
             m_errorOccurredSub.Sample(TimeSpan.FromSeconds(1))
                 .Subscribe(e => {
-		  Logger.Info(LogSource, $"(MAJOR-EVENT) {nameof(ErrorOccurred)}: {e.ToString()}");
+		  Logger.Info(LogSource, $"(MAJOR-EVENT) {nameof(ErrorOccurred)}: {e}");
                 ErrorOccurred.InvokeOnMainThread(this, e);
             });
         }
@@ -94,7 +94,7 @@ namespace GenLib.Periphery.Scale {
                 return;
             }
 
-            var f = new GenLib.Utils.HexTextFormatter();
+            var f = new HexTextFormatter();
             f.AppendData(data);
             Logger.Info(LogSource, string.Format("{0}\n{1}", title, f.GetText()));
         }

@@ -54,7 +54,7 @@ namespace GenLib.Periphery.Scale {
             sequence = 0;
             weight = WeightData.Zero;
 
-            string[] parts = data.Split(new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = data.Split(SpaceDelimiter, StringSplitOptions.RemoveEmptyEntries);
 
             string timeWeight = "";
 
